@@ -249,7 +249,7 @@ public class InventoryGui : MonoBehaviour
     private void Update()
     {
         if (m_visible && (ZInput.GetButtonDown("Inventory") || ZInput.GetKeyDown(KeyCode.Escape))) m_visible = false;
-        else if (ZInput.GetButtonDown("Inventory") && Player.m_localPlayer && Player.m_localPlayer.TakeInput()) Show(null, 1);
+        else if (ZInput.GetButtonDown("Inventory")) Show(null, 1);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

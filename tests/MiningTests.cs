@@ -79,6 +79,29 @@ namespace PickaxeCam.Tests
         }
 
         [Fact]
+        public void AHeldButtonMinesOnlyOnce()
+        {
+            Enter("copper");
+            Run("spawn tin 0 6.2", "hold 10 Mouse0");
+            Assert.Empty(Object.FindObjectsOfType<MineRock5>());
+            Assert.Single(Object.FindObjectsOfType<MineRock>());
+        }
+
+        [Fact]
+        public void ThePanelShowsTheControlsOfTheDeviceInUseUnlessTurnedOff()
+        {
+            Enter("rock");
+            Assert.Contains("FREE PICKAXE CAM\nrock1\n\nReady", Hud);
+            Assert.Contains("WASD: fly · Mouse: look", Hud);
+            Run("press PadRightTrigger");
+            Assert.Contains("Left stick: fly · Right stick: look", Hud);
+            Edit("ShowIndicator = true", "ShowIndicator = false");
+            Run("press F12", "press F6", "wait 12");
+            Assert.True(Active);
+            Assert.Empty(GUI.Labels);
+        }
+
+        [Fact]
         public void ADepositWhoseAreasAreNotLoadedAsksForARetry()
         {
             Enter("copper");
