@@ -39,7 +39,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
     }
 
@@ -81,8 +80,7 @@ namespace BepInEx.Bootstrap
                 Type next = waiting.First(t => t.GetCustomAttributes<BepInDependency>()
                     .All(d => !ids.Contains(d.DependencyGUID) || PluginInfos.ContainsKey(d.DependencyGUID)));
                 waiting.Remove(next);
-                var metadata = next.GetCustomAttribute<BepInPlugin>();
-                PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Instance = (BaseUnityPlugin)manager.AddComponent(next) };
+                PluginInfos[next.GetCustomAttribute<BepInPlugin>().GUID] = new PluginInfo { Instance = (BaseUnityPlugin)manager.AddComponent(next) };
             }
         }
     }

@@ -54,7 +54,6 @@ public class ItemDrop : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void OnCreateNew(ItemDrop item, bool fromSpawner) { }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Save()
     {
         ZNetView view = GetComponent<ZNetView>();

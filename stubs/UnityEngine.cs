@@ -9,7 +9,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum KeyCode { None, Tab, Escape, Space, A, D, F, S, W, PageUp, PageDown, F6, F11, F12, LeftShift, LeftControl, Mouse0, Mouse1 }
+    public enum KeyCode { None, Tab, Escape, Space, A, D, F, S, W, PageUp, PageDown, F6, F11, F12, LeftShift, LeftControl, Mouse0 }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public enum LightType { Spot, Directional, Point }
     public enum FontStyle { Normal, Bold }
@@ -39,7 +39,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => System.Console.WriteLine(message);
         public static void LogError(object message) => System.Console.WriteLine(message);
     }
 
@@ -152,8 +151,7 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        public Shader shader;
-        public Material(Shader shader) { this.shader = shader; }
+        public Material(Shader shader) { name = shader.name; }
     }
 
     public class Renderer : Component
