@@ -26,11 +26,7 @@ namespace PickaxeCam
         internal static void NormalizeInput(ref float x, ref float y, ref float z)
         {
             // Only a vector longer than 1 is scaled down, so a half-pushed stick stays slow.
-            float length = (float)Math.Sqrt(x * x + y * y + z * z);
-            if (length <= 1f) return;
-            x /= length;
-            y /= length;
-            z /= length;
+            ClampToSphere(ref x, ref y, ref z, 1f);
         }
 
         internal static MovementVector ViewRelativeMovement(float yaw, float pitch, float strafe, float vertical, float depth)
