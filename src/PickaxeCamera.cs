@@ -203,7 +203,7 @@ namespace PickaxeCam
                 ConfigureTerrain();
                 _ready = true;
                 RefreshIndicatorText();
-                Logger.LogInfo("Free Pickaxe Cam 0.1.2 loaded. F6 toggle; F11 reset; F12 report/reload.");
+                Logger.LogInfo("Free Pickaxe Cam " + PluginVersion + " loaded. F6 toggle; F11 reset; F12 report/reload.");
             }
             catch (Exception error)
             {
