@@ -94,7 +94,7 @@ namespace PickaxeCam
                     if (!view || !view.IsValid()) continue;
                     if (!view.IsOwner()) { failed = true; status("Could not acquire deposit — click to retry"); break; }
                     var old = target.GetComponent<MineRock>(); var rock = target.GetComponent<MineRock5>();
-                    var areas = old ? OldAreas.GetValue(old) as System.Collections.IList : rock ? Areas.GetValue(rock) as System.Collections.IList : null;
+                    var areas = old ? OldAreas.GetValue(old) as IList : rock ? Areas.GetValue(rock) as IList : null;
                     // A mine-rock component whose hit-area list is still null cannot be split per
                     // area yet, so the run stops and asks for a retry.
                     if ((old || rock) && areas == null) { failed = true; status("Deposit is still loading — click to retry"); break; }

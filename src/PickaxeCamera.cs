@@ -36,7 +36,7 @@ namespace PickaxeCam
             _startPitch,
             _startFov;
         private Harmony _harmony;
-        private static System.Reflection.PropertyInfo _otherActive;
+        private static PropertyInfo _otherActive;
         private static object _otherPlugin;
 
         private bool _ready, _active, _failed, _chordHeld;
