@@ -201,9 +201,9 @@ namespace PickaxeCam
             foreach (var drop in scope.Drops)
             {
                 if (!drop) continue;
-                var drop_view = drop.GetComponent<ZNetView>();
+                var dropView = drop.GetComponent<ZNetView>();
                 // Drops this client does not own are left untouched.
-                if (!drop_view || !drop_view.IsValid() || !drop_view.IsOwner()) continue;
+                if (!dropView || !dropView.IsValid() || !dropView.IsOwner()) continue;
                 try
                 {
                     var inventory = scope.Player.GetInventory();
@@ -215,16 +215,16 @@ namespace PickaxeCam
                         if (!MiningPolicy.FitsWeight(inventory.GetTotalWeight(), scope.Player.GetMaxCarryWeight(), candidate.GetWeight(-1)) || !inventory.CanAddItem(candidate, 1) || !inventory.AddItem(candidate)) break;
                         drop.m_itemData.m_stack--; Collected++;
                     }
-                    if (drop.m_itemData.m_stack == 0) drop_view.Destroy();
+                    if (drop.m_itemData.m_stack == 0) dropView.Destroy();
                     else
                     {
                         // The remainder is placed 0.8 above the player with velocity cleared. The
                         // ZDO position and Save are updated so other clients see the same stack.
-                        Overflow += drop.m_itemData.m_stack; var drop_position = scope.Player.transform.position + Vector3.up * .8f;
-                        drop.transform.position = drop_position;
-                        var drop_body = drop.GetComponent<Rigidbody>();
-                        if (drop_body) { drop_body.position = drop_position; drop_body.linearVelocity = Vector3.zero; drop_body.angularVelocity = Vector3.zero; }
-                        drop_view.GetZDO().SetPosition(drop_position); Save.Invoke(drop, null);
+                        Overflow += drop.m_itemData.m_stack; var dropPosition = scope.Player.transform.position + Vector3.up * .8f;
+                        drop.transform.position = dropPosition;
+                        var dropBody = drop.GetComponent<Rigidbody>();
+                        if (dropBody) { dropBody.position = dropPosition; dropBody.linearVelocity = Vector3.zero; dropBody.angularVelocity = Vector3.zero; }
+                        dropView.GetZDO().SetPosition(dropPosition); Save.Invoke(drop, null);
                     }
                 }
                 catch (Exception exception)
@@ -232,7 +232,7 @@ namespace PickaxeCam
                     // After a failure part of the stack may already be in the inventory, so the
                     // reduced count is saved if the drop is still owned. Errors here are swallowed
                     // so the log line still runs.
-                    try { if (drop && drop_view.IsValid() && drop_view.IsOwner()) Save.Invoke(drop, null); } catch {}
+                    try { if (drop && dropView.IsValid() && dropView.IsOwner()) Save.Invoke(drop, null); } catch {}
                     Debug.LogError("[Free Pickaxe Cam] Remaining native loot retained: " + exception);
                 }
             }
@@ -294,8 +294,8 @@ namespace PickaxeCam
         {
             // Overloads are tried in order: no parameters, then one bool, then any overload whose
             // parameters all have defaults and none are by-ref.
-            var const_method = type.GetMethod(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, Type.EmptyTypes, null);
-            if (const_method != null && const_method.ReturnType == typeof(float)) return (Func<float>)Delegate.CreateDelegate(typeof(Func<float>), const_method);
+            var parameterless = type.GetMethod(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, Type.EmptyTypes, null);
+            if (parameterless != null && parameterless.ReturnType == typeof(float)) return (Func<float>)Delegate.CreateDelegate(typeof(Func<float>), parameterless);
             var method = type.GetMethod(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, new Type[] { typeof(bool) }, null);
             if (method != null && method.ReturnType == typeof(float))
             {
