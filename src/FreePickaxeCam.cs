@@ -12,7 +12,7 @@ namespace PickaxeCam
         internal static void Validate()
         {
             // Throws at startup if any reflected mining or save member cannot be found.
-            if (OldAreas == null || Areas == null || OldHit == null || Hit == null || AccessTools.Method(typeof(ItemDrop), "Save", Type.EmptyTypes) == null) throw new MissingMethodException("Native mining or loot API unavailable");
+            if (MineRockAreas == null || MineRock5Areas == null || MineRockHit == null || MineRock5Damage == null || AccessTools.Method(typeof(ItemDrop), "Save", Type.EmptyTypes) == null) throw new MissingMethodException("Native mining or loot API unavailable");
         }
 
         internal static bool IsDeposit(GameObject root)
@@ -28,10 +28,10 @@ namespace PickaxeCam
         internal static string Name(GameObject root)
         {
             if (!root) return "Aim at a stone or ore deposit";
-            var old = root.GetComponent<MineRock>();
-            if (old) return Localization.instance.Localize(old.m_name);
-            var rock = root.GetComponent<MineRock5>();
-            if (rock) return Localization.instance.Localize(rock.m_name);
+            var mineRock = root.GetComponent<MineRock>();
+            if (mineRock) return Localization.instance.Localize(mineRock.m_name);
+            var mineRock5 = root.GetComponent<MineRock5>();
+            if (mineRock5) return Localization.instance.Localize(mineRock5.m_name);
             // For a Destructible the prefab name is shown with "(Clone)" removed.
             return root.name.Replace("(Clone)", "");
         }
@@ -93,11 +93,11 @@ namespace PickaxeCam
                     // skipped without counting as a failure.
                     if (!view || !view.IsValid()) continue;
                     if (!view.IsOwner()) { failed = true; status("Could not acquire deposit — click to retry"); break; }
-                    var old = target.GetComponent<MineRock>(); var rock = target.GetComponent<MineRock5>();
-                    var areas = old ? OldAreas.GetValue(old) as IList : rock ? Areas.GetValue(rock) as IList : null;
+                    var mineRock = target.GetComponent<MineRock>(); var mineRock5 = target.GetComponent<MineRock5>();
+                    var areas = mineRock ? MineRockAreas.GetValue(mineRock) as IList : mineRock5 ? MineRock5Areas.GetValue(mineRock5) as IList : null;
                     // A mine-rock component whose hit-area list is still null cannot be split per
                     // area yet, so the run stops and asks for a retry.
-                    if ((old || rock) && areas == null) { failed = true; status("Deposit is still loading — click to retry"); break; }
+                    if ((mineRock || mineRock5) && areas == null) { failed = true; status("Deposit is still loading — click to retry"); break; }
                     // A Destructible has no hit areas and takes exactly one hit.
                     int count = areas == null ? 1 : areas.Count;
                     for (int i = 0; i < count; i++)
@@ -110,7 +110,7 @@ namespace PickaxeCam
                         Collider area = null;
                         if (areas != null)
                         {
-                            area = old ? areas[i] as Collider : AccessTools.Field(areas[i].GetType(), "m_collider").GetValue(areas[i]) as Collider;
+                            area = mineRock ? areas[i] as Collider : AccessTools.Field(areas[i].GetType(), "m_collider").GetValue(areas[i]) as Collider;
                             // Areas that are missing, inactive or disabled are skipped and produce
                             // no hit.
                             if (!area || !area.gameObject.activeInHierarchy || !area.enabled) continue;
@@ -121,8 +121,8 @@ namespace PickaxeCam
                         {
                             MiningReturns.Run(player, queue, () =>
                             {
-                                if (old) OldHit.Invoke(old, new object[] { 0L, hit, index });
-                                else if (rock) Hit.Invoke(rock, new object[] { 0L, hit, index });
+                                if (mineRock) MineRockHit.Invoke(mineRock, new object[] { 0L, hit, index });
+                                else if (mineRock5) MineRock5Damage.Invoke(mineRock5, new object[] { 0L, hit, index });
                                 else target.GetComponent<Destructible>().Destroy(hit);
                             });
                         }
@@ -143,10 +143,10 @@ namespace PickaxeCam
             finally { done(); }
         }
 
-        private static readonly FieldInfo OldAreas = AccessTools.Field(typeof(MineRock), "m_hitAreas");
-        private static readonly FieldInfo Areas = AccessTools.Field(typeof(MineRock5), "m_hitAreas");
-        private static readonly MethodInfo OldHit = AccessTools.Method(typeof(MineRock), "RPC_Hit");
-        private static readonly MethodInfo Hit = AccessTools.Method(typeof(MineRock5), "RPC_Damage");
+        private static readonly FieldInfo MineRockAreas = AccessTools.Field(typeof(MineRock), "m_hitAreas");
+        private static readonly FieldInfo MineRock5Areas = AccessTools.Field(typeof(MineRock5), "m_hitAreas");
+        private static readonly MethodInfo MineRockHit = AccessTools.Method(typeof(MineRock), "RPC_Hit");
+        private static readonly MethodInfo MineRock5Damage = AccessTools.Method(typeof(MineRock5), "RPC_Damage");
     }
 
     internal static class MiningPolicy
